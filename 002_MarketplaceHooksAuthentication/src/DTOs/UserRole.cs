@@ -1,0 +1,9 @@
+namespace Marketplace.Hooks.Authentication.DTOs
+{
+	enum UserRole
+	{
+		Admin,
+		Client,
+		Subadmin
+	}
+}
