@@ -6,7 +6,7 @@ using System.Reflection;
 namespace Marketplace.Hooks.PaymentGateways.Modules
 {
     [Obfuscation(Exclude = true)]
-    public class GatewaysModule : Module
+    public class GatewaysModule : Autofac.Module
     {
         protected override void Load(ContainerBuilder builder)
         {

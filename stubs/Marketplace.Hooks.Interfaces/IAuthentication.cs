@@ -1,0 +1,8 @@
+// Stands in for the marketplace host's interface of the same name; the host hands in the real one.
+namespace Marketplace.Hooks.Interfaces.Authentication
+{
+    public interface IAuthentication
+    {
+        string Authenticate(string request);
+    }
+}

@@ -1,0 +1,10 @@
+// Stands in for the marketplace host's interface of the same name; the host hands in the real one.
+namespace Marketplace.Hooks.Interfaces.PaymentGateways
+{
+    public interface IThirdPartyGateway
+    {
+        string ConstructRequestUrl(string jsonInput);
+
+        string ParseResponse(string gatewayResponse, string jsonInput);
+    }
+}
