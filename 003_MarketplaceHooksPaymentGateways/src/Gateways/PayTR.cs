@@ -51,6 +51,8 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 var timeoutLimit = InputData.Gateway.ConfVariables.FirstOrDefault(a => a.VariableName == "timeout_limit")?.Value ?? "30";
                 // PayTR's debug mode
                 var debugMode = InputData.Gateway.ConfVariables.FirstOrDefault(a => a.VariableName == "debug_on")?.Value ?? "1"; // '1', '0' //'1' for debug
+                // Token request address, the live one by default
+                var tokenUrl = InputData.Gateway.ConfVariables.FirstOrDefault(a => a.VariableName == "token_url")?.Value ?? "https://www.paytr.com/odeme/api/get-token";
 
                 // decimal.ToInt32 truncates toward zero, so 12.99 becomes 12. This same integer is
                 // used in the basket, the form and the hash.
@@ -129,7 +131,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 {
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
-                    var RawResponse = wc.UploadValues("https://www.paytr.com/odeme/api/get-token", "POST", payment);
+                    var RawResponse = wc.UploadValues(tokenUrl, "POST", payment);
 
                     var result = Encoding.UTF8.GetString(RawResponse);
                     dynamic JSON_RESULT = Newtonsoft.Json.Linq.JToken.Parse(result);

@@ -174,7 +174,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                     if (transactionElement != null)
                     {
                         errorDescription = transactionElement.XPathSelectElement("//ErrMsg").Value;
-                        errorDescription = processorStatus = transactionElement.XPathSelectElement("//Approved").Value;
+                        processorStatus = transactionElement.XPathSelectElement("//Approved").Value;
                         orderId = transactionElement.XPathSelectElement("//OrderID").Value;
                     }
                 } 

@@ -1,0 +1,150 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+using Marketplace.Hooks.PaymentGateways.DTOs;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace MarketplaceHooks.Tests
+{
+    /// <summary>
+    /// One test a job, each run through the container as HookHost joins it.
+    /// </summary>
+    public class JobTests : IClassFixture<HooksFixture>
+    {
+        private readonly HooksFixture hooks;
+
+        public JobTests(HooksFixture hooks)
+        {
+            this.hooks = hooks;
+            hooks.Stub.Approve = true;
+        }
+
+        internal static ConfigDto Conf(string name, string value)
+        {
+            return new ConfigDto { VariableName = name, Value = value };
+        }
+
+        internal static ConfigDto[] PayTRConf(string tokenUrl)
+        {
+            return new[] { Conf("merchant_id", "m1"), Conf("merchant_key", "key"), Conf("merchant_salt", "salt"), Conf("token_url", tokenUrl) };
+        }
+
+        internal static string PayTRNotification(string merchantOid, string status, string key = "key")
+        {
+            var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(key));
+            var hash = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(merchantOid + "salt" + status + "1050")));
+            return "merchant_oid=" + merchantOid + "&status=" + status + "&total_amount=1050&hash=" + Uri.EscapeDataString(hash);
+        }
+
+        [Fact]
+        public void AuthorizeNetCapturesThePriorAuthorization()
+        {
+            var response = hooks.Call("Authorize.Net", "PayNow", hooks.Request("authorizenet", "AUTHCAPTURE"));
+
+            Assert.Equal("Approved", response.Status);
+            Assert.Equal("Approved by the gateway stand-in: PRIOR_AUTH_CAPTURE of 10.5 USD", response.StatusDetail);
+            Assert.Equal("555", response.GatewayTransactionId);
+        }
+
+        [Fact]
+        public void BamboraCompletesThePaymentWithItsPasscode()
+        {
+            var response = hooks.Call("Bambora", "PayNow", hooks.Request("bambora", "AUTHCAPTURE", Conf("passcode", "secret")));
+
+            Assert.Equal("Approved", response.Status);
+            Assert.Equal("Approved by the gateway stand-in: completion of payment 555", response.StatusDetail);
+            Assert.Equal("555", response.GatewayTransactionId);
+        }
+
+        [Fact]
+        public void MonerisPurchaseReadsTheReceipt()
+        {
+            var response = hooks.Call("Moneris", "PayNow", hooks.Request("moneris", "CAPTURE", Conf("store_id", "store1")));
+
+            Assert.Equal("Approved", response.Status);
+            Assert.Equal("Approved by the gateway stand-in: purchase of 10.5", response.StatusDetail);
+            Assert.Contains("<ReceiptId>T1001</ReceiptId>", response.GatewayResponse);
+            Assert.NotEmpty(response.GatewayTransactionId);
+        }
+
+        [Fact]
+        public void PsiGateSaleReadsTheResult()
+        {
+            var response = hooks.Call("PSiGate", "PayNow", hooks.Request("psigate", "CAPTURE", Conf("StoreID", "s1")));
+
+            Assert.Equal("Approved", response.Status);
+            Assert.Equal("Approved by the gateway stand-in: CardAction 0 of 10.5", response.StatusDetail);
+            Assert.NotEmpty(response.GatewayTransactionId);
+        }
+
+        [Fact]
+        public void PayPalBuildsTheRedirectionUrl()
+        {
+            var response = hooks.Call("PayPal", "ConstructRequestUrl", hooks.Request("paypal", "CAPTURE", Conf("business", "shop@example.com")));
+
+            Assert.Equal("73500261", response.Status);
+            Assert.Equal(hooks.Url + "paypal?on0=jdoe&amount=10.5&os0=T1001&currency_code=USD&return=http://shop.example/return&business=shop@example.com", response.RedirectionUrl);
+        }
+
+        [Fact]
+        public void PayPalValidatesTheNotificationWithTheGateway()
+        {
+            var response = hooks.Call("PayPal", "ParseResponse", hooks.Request("paypal"), "txn_id=9&payment_status=Completed");
+
+            Assert.Equal("approved", response.Status);
+            Assert.Equal("VERIFIED", response.GatewayResponse);
+        }
+
+        [Fact]
+        public void SkrillBuildsTheRedirectionUrl()
+        {
+            var request = hooks.Request(null);
+            request.Gateway.Name = "Skrill";
+
+            var response = hooks.Call("Skrill", "ConstructRequestUrl", request);
+
+            Assert.Equal("73500261", response.Status);
+            Assert.Equal("https://pay.skrill.com?&pay_from_email=jane@example.com&currency=USD&amount=10.5&return_url=http://shop.example/return", response.RedirectionUrl);
+        }
+
+        [Fact]
+        public void SkrillApprovesMatchingTransactionIds()
+        {
+            var response = hooks.Call("Skrill", "ParseResponse", hooks.Request(null), "mb_transaction_id=T1001&transaction_id=T1001");
+
+            Assert.Equal("Approved", response.Status);
+        }
+
+        [Fact]
+        public void PayTRGetsAToken()
+        {
+            var response = hooks.Call("PayTR", "ConstructRequestUrl", hooks.Request(null, "CAPTURE", PayTRConf(hooks.Url + "paytr")));
+
+            Assert.Equal("73500261", response.Status);
+            Assert.Matches("^[0-9a-f]{64}$", response.RedirectionUrl);
+            Assert.Contains("<WaitForNotification>true</WaitForNotification>", response.GatewayResponse);
+        }
+
+        [Fact]
+        public void PayTRApprovesASignedNotification()
+        {
+            var response = hooks.Call("PayTR", "ParseResponse", hooks.Request(null, "CAPTURE", PayTRConf(null)), PayTRNotification("T1001", "success"));
+
+            Assert.Equal("Approved", response.Status);
+            Assert.Contains("<TransactionId>T1001</TransactionId>", response.GatewayResponse);
+        }
+
+        [Fact]
+        public void ReflexIS4AuthenticatesAToken()
+        {
+            var json = HookHost.HookHost.Call(hooks.Container, "reflex-is4", "Authenticate", "{\"Token\":\"abc\"}", "");
+
+            var status = JObject.Parse(json);
+            Assert.True((bool)status["IsSuccess"]);
+            Assert.Equal("myusername", (string)status["Username"]);
+            Assert.Equal(1, (int)status["UserRole"]);
+            Assert.InRange((DateTime)status["ValidTill"], DateTime.Now.AddMinutes(29), DateTime.Now.AddMinutes(31));
+        }
+    }
+}
