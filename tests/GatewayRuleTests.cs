@@ -96,15 +96,6 @@ namespace MarketplaceHooks.Tests
             Assert.Equal("", response.RedirectionUrl);
         }
 
-        [Fact]
-        public void PayTRSplitsTheShopFlagOffTheOrderNumber()
-        {
-            var response = hooks.Call("PayTR", "ParseResponse", hooks.Request(null, "CAPTURE", PayTRConf(null)), PayTRNotification("T1001PAYTRSEPARATORshop7", "success"));
-
-            Assert.Equal("Approved", response.Status);
-            Assert.Contains("<TransactionId>T1001</TransactionId><SignUpUUId>shop7</SignUpUUId>", response.GatewayResponse);
-        }
-
         [Theory]
         [InlineData("success", "wrong key", "PAYTR notification failed: bad hash")]
         [InlineData("failed", "key", "")]

@@ -127,12 +127,12 @@ namespace MarketplaceHooks.Tests
         }
 
         [Fact]
-        public void PayTRApprovesASignedNotification()
+        public void PayTRApprovesASignedNotificationAndSplitsOffTheShopFlag()
         {
-            var response = hooks.Call("PayTR", "ParseResponse", hooks.Request(null, "CAPTURE", PayTRConf(null)), PayTRNotification("T1001", "success"));
+            var response = hooks.Call("PayTR", "ParseResponse", hooks.Request(null, "CAPTURE", PayTRConf(null)), PayTRNotification("T1001PAYTRSEPARATORshop7", "success"));
 
             Assert.Equal("Approved", response.Status);
-            Assert.Contains("<TransactionId>T1001</TransactionId>", response.GatewayResponse);
+            Assert.Contains("<TransactionId>T1001</TransactionId><SignUpUUId>shop7</SignUpUUId>", response.GatewayResponse);
         }
 
         [Fact]
