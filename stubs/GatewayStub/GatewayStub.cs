@@ -80,10 +80,14 @@ namespace GatewayStub
                 }
 
                 var bytes = Encoding.UTF8.GetBytes(reply);
-                context.Response.StatusCode = code;
-                context.Response.ContentLength64 = bytes.Length;
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
+                try
+                {
+                    context.Response.StatusCode = code;
+                    context.Response.ContentLength64 = bytes.Length;
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+                catch (Exception) { } // the client gave up on its request
             }
         }
 
