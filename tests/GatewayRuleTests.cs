@@ -1,5 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
 using Marketplace.Hooks.PaymentGateways.DTOs;
 using Xunit;
 using static MarketplaceHooks.Tests.JobTests;
@@ -38,6 +43,49 @@ namespace MarketplaceHooks.Tests
         }
 
         [Fact]
+        public void AmountsGoWithAPointWhateverTheCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("Declined by the gateway stand-in: purchase of 10.5", hooks.Call("Moneris", "PayNow", hooks.Request("moneris")).StatusDetail);
+                Assert.Equal("Declined by the gateway stand-in: CardAction 0 of 10.5", hooks.Call("PSiGate", "PayNow", hooks.Request("psigate")).StatusDetail);
+                Assert.EndsWith("&amount=10.5", hooks.Call("Skrill", "ConstructRequestUrl", hooks.Request(null)).RedirectionUrl);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void PsiGateSendsANameOfMultiByteCharactersWhole()
+        {
+            var request = hooks.Request("psigate");
+            request.UserProfile.FirstName = "Łukasz";
+
+            Assert.Equal("Declined by the gateway stand-in: CardAction 0 of 10.5", hooks.Call("PSiGate", "PayNow", request).StatusDetail);
+        }
+
+        [Theory]
+        [InlineData("Authorize.Net", "Service Unavailable", "The gateway's response could not be read.")]
+        [InlineData("Moneris", "<response><receipt><TransID>null</TransID><AuthCode>null</AuthCode><Message>DECLINED</Message></receipt></response>", "DECLINED")]
+        public void AReplyWithoutAnApprovalReadsAsFailed(string hook, string reply, string detail)
+        {
+            using (var gateway = new FixedReply(reply))
+            {
+                var request = hooks.Request(null);
+                request.Gateway.GatewayUrl = gateway.Url;
+
+                var response = hooks.Call(hook, "PayNow", request);
+
+                Assert.Equal("Failed", response.Status);
+                Assert.Equal(detail, response.StatusDetail);
+            }
+        }
+
+        [Fact]
         public void WithoutGatewayUrlNothingIsPosted()
         {
             foreach (var hook in new[] { "Authorize.Net", "Moneris" })
@@ -57,17 +105,21 @@ namespace MarketplaceHooks.Tests
 
             Assert.Equal("Failed", response.Status);
             Assert.Contains("(401) Unauthorized", response.StatusDetail);
-            Assert.Equal("-73500200", response.GatewayResponse);
+            Assert.Contains("Authentication failed: no Passcode", response.GatewayResponse);
         }
 
-        [Fact]
-        public void PayPalFailsWhenTheAmountsDiffer()
+        [Theory]
+        [InlineData("payment_status=Completed&mc_gross=9.00&business=shop%40example.com", 9)]
+        [InlineData("payment_status=Pending&mc_gross=10.50&business=shop%40example.com", 10.5)]
+        [InlineData("payment_status=Completed&mc_gross=1.00&business=shop%40example.com", 10.5)]
+        [InlineData("payment_status=Completed&mc_gross=10.50&business=other%40example.com", 10.5)]
+        public void PayPalFailsAVerifiedNotificationThatDoesNotMatchTheOrder(string notification, double gatewayAmount)
         {
             hooks.Stub.Approve = true;
-            var request = hooks.Request("paypal");
-            request.Transaction.GatewayAmount = 9m;
+            var request = hooks.Request("paypal", "CAPTURE", Conf("business", "shop@example.com"));
+            request.Transaction.GatewayAmount = (decimal)gatewayAmount;
 
-            var response = hooks.Call("PayPal", "ParseResponse", request, "txn_id=9");
+            var response = hooks.Call("PayPal", "ParseResponse", request, "txn_id=9&" + notification);
 
             Assert.Equal("Failed", response.Status);
             Assert.Equal("Invalid access or hacking attempt, transaction cannot be validated in database", response.StatusDetail);
@@ -76,24 +128,44 @@ namespace MarketplaceHooks.Tests
         [Theory]
         [InlineData("mb_transaction_id=T1001&transaction_id=T1002")]
         [InlineData("transaction_id=T1001")]
-        public void SkrillFailsWithoutMatchingIds(string reply)
+        [InlineData("mb_transaction_id=T1001&transaction_id=T1001&status=2")]
+        [InlineData(null, "0", "sesame")]
+        [InlineData(null, "2", "other secret")]
+        public void SkrillFailsWithoutMatchingIdsOrAProcessedSignedStatus(string reply, string status = null, string secretWord = null)
         {
-            var response = hooks.Call("Skrill", "ParseResponse", hooks.Request(null), reply);
+            var response = hooks.Call("Skrill", "ParseResponse", hooks.Request(null, "CAPTURE", Conf("secret_word", "sesame")), reply ?? SkrillStatusPost(status, secretWord));
 
             Assert.Equal("Failed", response.Status);
             Assert.Equal("Invalid access or hacking attempt, transaction cannot be validated in database", response.StatusDetail);
         }
 
         [Fact]
-        public void PayTRReportsSuccessWithoutATokenWhenTheTokenIsRefused()
+        public void PayTRFailsWhenTheTokenIsRefused()
         {
             var conf = PayTRConf(hooks.Url + "paytr");
             conf[0].Value = null;
 
             var response = hooks.Call("PayTR", "ConstructRequestUrl", hooks.Request(null, "CAPTURE", conf));
 
-            Assert.Equal("73500261", response.Status);
+            Assert.Equal("-73500200", response.Status);
+            Assert.EndsWith("Token request refused: merchant_id is missing", response.StatusDetail);
             Assert.Equal("", response.RedirectionUrl);
+        }
+
+        [Fact]
+        public void PayTRSendsTheAmountInTheMinorUnitAndThePriceInTheBasket()
+        {
+            using (var gateway = new FixedReply("{\"status\":\"success\",\"token\":\"t1\"}"))
+            {
+                var request = hooks.Request(null, "CAPTURE", PayTRConf(gateway.Url));
+                request.Transaction.GatewayAmount = 12.99m;
+
+                Assert.Equal("t1", hooks.Call("PayTR", "ConstructRequestUrl", request).RedirectionUrl);
+
+                var form = gateway.Received.Split('&').Select(pair => pair.Split('=')).ToDictionary(pair => pair[0], pair => Uri.UnescapeDataString(pair[1]));
+                Assert.Equal("1299", form["payment_amount"]);
+                Assert.Equal("[[\"Marketplace Payment\",\"12.99\",1]]", Encoding.UTF8.GetString(Convert.FromBase64String(form["user_basket"])));
+            }
         }
 
         [Theory]

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using Autofac;
 using Marketplace.Hooks.PaymentGateways.DTOs;
 using Newtonsoft.Json;
@@ -15,15 +17,20 @@ namespace MarketplaceHooks.Tests
     {
         public readonly IContainer Container = HookHost.HookHost.BuildContainer();
         public readonly GatewayStub.GatewayStub Stub;
-        public readonly string Url;
+        public readonly string Url = FreeUrl();
 
         public HooksFixture()
         {
+            Stub = new GatewayStub.GatewayStub(Url);
+        }
+
+        public static string FreeUrl()
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
             probe.Stop();
-            Stub = new GatewayStub.GatewayStub(Url);
+            return url;
         }
 
         public RequestDto Request(string path, string paymentType = "CAPTURE", params ConfigDto[] conf)
@@ -56,6 +63,41 @@ namespace MarketplaceHooks.Tests
         {
             Stub.Dispose();
             Container.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Answers one post with a fixed reply and keeps the body it got, for gateway replies that the
+    /// stand-in does not give.
+    /// </summary>
+    public sealed class FixedReply : IDisposable
+    {
+        private readonly HttpListener listener = new HttpListener();
+        public readonly string Url = HooksFixture.FreeUrl();
+        public volatile string Received;
+
+        public FixedReply(string reply)
+        {
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            listener.BeginGetContext(result =>
+            {
+                try
+                {
+                    var context = listener.EndGetContext(result);
+                    using (var reader = new StreamReader(context.Request.InputStream))
+                        Received = reader.ReadToEnd();
+                    var bytes = Encoding.UTF8.GetBytes(reply);
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+                catch (Exception) { } // closed before a post came
+            }, null);
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
         }
     }
 }

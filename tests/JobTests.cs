@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using Marketplace.Hooks.PaymentGateways.DTOs;
@@ -35,6 +36,16 @@ namespace MarketplaceHooks.Tests
             var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(key));
             var hash = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(merchantOid + "salt" + status + "1050")));
             return "merchant_oid=" + merchantOid + "&status=" + status + "&total_amount=1050&hash=" + Uri.EscapeDataString(hash);
+        }
+
+        internal static string SkrillStatusPost(string status, string secretWord)
+        {
+            using (var md5 = MD5.Create())
+            {
+                Func<string, string> hex = text => BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "");
+                return "merchant_id=42&transaction_id=T1001&mb_transaction_id=T1001&mb_amount=10.50&mb_currency=USD&status=" + status +
+                    "&md5sig=" + hex("42T1001" + hex(secretWord) + "10.50USD" + status);
+            }
         }
 
         [Fact]
@@ -81,16 +92,21 @@ namespace MarketplaceHooks.Tests
         [Fact]
         public void PayPalBuildsTheRedirectionUrl()
         {
-            var response = hooks.Call("PayPal", "ConstructRequestUrl", hooks.Request("paypal", "CAPTURE", Conf("business", "shop@example.com")));
+            var request = hooks.Request("paypal", "CAPTURE", Conf("business", "shop@example.com"));
+            request.Gateway.CustomFields = new List<CustomVariableDto> { new CustomVariableDto { FieldName = "custom", Value = "red,blue" } };
+
+            var response = hooks.Call("PayPal", "ConstructRequestUrl", request);
 
             Assert.Equal("73500261", response.Status);
-            Assert.Equal(hooks.Url + "paypal?on0=jdoe&amount=10.5&os0=T1001&currency_code=USD&return=http://shop.example/return&business=shop@example.com", response.RedirectionUrl);
+            Assert.Equal(hooks.Url + "paypal?on0=jdoe&amount=10.5&os0=T1001&currency_code=USD&return=http%3a%2f%2fshop.example%2freturn&business=shop@example.com&custom=red&custom=blue", response.RedirectionUrl);
         }
 
         [Fact]
         public void PayPalValidatesTheNotificationWithTheGateway()
         {
-            var response = hooks.Call("PayPal", "ParseResponse", hooks.Request("paypal"), "txn_id=9&payment_status=Completed");
+            var notification = "txn_id=9&payment_status=Completed&mc_gross=10.50&business=shop%40example.com";
+
+            var response = hooks.Call("PayPal", "ParseResponse", hooks.Request("paypal", "CAPTURE", Conf("business", "shop@example.com")), notification);
 
             Assert.Equal("approved", response.Status);
             Assert.Equal("VERIFIED", response.GatewayResponse);
@@ -99,19 +115,21 @@ namespace MarketplaceHooks.Tests
         [Fact]
         public void SkrillBuildsTheRedirectionUrl()
         {
-            var request = hooks.Request(null);
+            var request = hooks.Request(null, "CAPTURE", Conf("secret_word", "sesame"));
             request.Gateway.Name = "Skrill";
+            request.Gateway.ReturnUrl = "http://shop.example/return?order=T1001";
+            request.Transaction.AmountToPay = 12m;
 
             var response = hooks.Call("Skrill", "ConstructRequestUrl", request);
 
             Assert.Equal("73500261", response.Status);
-            Assert.Equal("https://pay.skrill.com?&pay_from_email=jane@example.com&currency=USD&amount=10.5&return_url=http://shop.example/return", response.RedirectionUrl);
+            Assert.Equal("https://pay.skrill.com?&pay_from_email=jane%40example.com&currency=USD&amount=10.5&return_url=http%3a%2f%2fshop.example%2freturn%3forder%3dT1001", response.RedirectionUrl);
         }
 
         [Fact]
-        public void SkrillApprovesMatchingTransactionIds()
+        public void SkrillApprovesASignedStatusPostOfMatchingTransactionIds()
         {
-            var response = hooks.Call("Skrill", "ParseResponse", hooks.Request(null), "mb_transaction_id=T1001&transaction_id=T1001");
+            var response = hooks.Call("Skrill", "ParseResponse", hooks.Request(null, "CAPTURE", Conf("secret_word", "sesame")), SkrillStatusPost("2", "sesame"));
 
             Assert.Equal("Approved", response.Status);
         }

@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 
@@ -153,11 +154,11 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                         {
                             variableNameOrginal = variableNameOrginal + filteredVariable.Value + "-";
                             string[] fields = filteredVariable.Value.Split(",".ToCharArray());
-                            fieldsList = fields.Aggregate(fieldsList, (current, itr) => current + ("&" + filteredVariable.Value + "=" + itr));
+                            fieldsList = fields.Aggregate(fieldsList, (current, itr) => current + ("&" + filteredVariable.FieldName + "=" + HttpUtility.UrlEncode(itr)));
                         }
                         else
                         {
-                            fieldsList = fieldsList + "&" + filteredVariable.FieldName + "=" + filteredVariable.Value;
+                            fieldsList = fieldsList + "&" + filteredVariable.FieldName + "=" + HttpUtility.UrlEncode(filteredVariable.Value);
                         }
                     }
                     if (!string.IsNullOrEmpty(fieldsList)) request += fieldsList;
@@ -187,7 +188,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                         var request1 = (HttpWebRequest)WebRequest.Create(requestDto.Gateway.GatewayUrl);
                         request1.ContentType = "application/x-www-form-urlencoded";
                         request1.Method = "POST";
-                        request1.ContentLength = request.Length;
+                        request1.ContentLength = Encoding.UTF8.GetByteCount(request);
                         try
                         {
                             stmW = new StreamWriter(request1.GetRequestStream());
@@ -197,10 +198,11 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                         {
                             errorCode = "-73500200";
                             statusDetail = "An unknown exception has occurred while sending post request. Exception: " + exp.Message;
+                            throw;
                         }
                         finally
                         {
-                            stmW.Close();
+                            stmW?.Close();
                         }
 
                         var response1 = (HttpWebResponse)request1.GetResponse();
@@ -233,8 +235,9 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                     if (response.Length > 0)
                     {
                         var rstr = Regex.Split(response, ",");
-                        statusDetail = rstr[3];
-                        if (rstr[0].Contains("1"))
+                        // A reply that is not comma-delimited, such as an error page, has no fields to read.
+                        statusDetail = rstr.Length > 3 ? rstr[3] : "The gateway's response could not be read.";
+                        if (rstr.Length > 3 && rstr[0].Contains("1"))
                         {
                             status = "Approved";
                             errorCode = "73500261";

@@ -109,8 +109,9 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                         catch (Exception)
                         {
                             errorCode = "-73500100";
+                            throw;
                         }
-                        finally { stmW.Close(); }
+                        finally { stmW?.Close(); }
 
                         HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                         using (StreamReader streamReader = new StreamReader(httpResponse.GetResponseStream()))
@@ -127,6 +128,11 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                     errorCode = "-73500200";
                     response = "-73500200";
                     statusDetail = "An unknown exception has occurred while sending post request. Exception: " + ex.Message;
+                    // A decline or an error comes with an error status and the gateway's JSON body.
+                    var errorResponse = (ex as WebException)?.Response;
+                    if (errorResponse != null)
+                        using (StreamReader streamReader = new StreamReader(errorResponse.GetResponseStream()))
+                            response = streamReader.ReadToEnd();
                 }
 
                 Logger.Log(requestDto.Logging, "ErrorCode: " + errorCode);

@@ -3,6 +3,7 @@ using Marketplace.Hooks.PaymentGateways.Common;
 using Marketplace.Hooks.PaymentGateways.DTOs;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -89,9 +90,9 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 // neither element.
                 if (input_request_dto.Transaction.GatewayAmount > 0.00M)
                     if (input_request_dto.Transaction.PaymentTypeName == "AUTHCAPTURE")
-                        gateway_request = gateway_request + "<comp_amount>" + input_request_dto.Transaction.GatewayAmount.ToString() + "</comp_amount>";
+                        gateway_request = gateway_request + "<comp_amount>" + input_request_dto.Transaction.GatewayAmount.ToString(CultureInfo.InvariantCulture) + "</comp_amount>";
                     else
-                        gateway_request = gateway_request + "<amount>" + input_request_dto.Transaction.GatewayAmount.ToString() + "</amount>";
+                        gateway_request = gateway_request + "<amount>" + input_request_dto.Transaction.GatewayAmount.ToString(CultureInfo.InvariantCulture) + "</amount>";
 
                 if ((input_request_dto.UserProfile.CreditCardNo) != null)
                     gateway_request = gateway_request + "<pan>" + XmlEscape(input_request_dto.UserProfile.CreditCardNo) + "</pan>";
@@ -141,14 +142,14 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                     foreach (CustomVariableDto filteredVariable in input_request_dto.Gateway.CustomFields)
                     {
                         // A comma-separated value is added to the custom fields once per
-                        // comma-separated piece, and each element holds the full value. For
-                        // example, "a,b" yields two elements that both contain "a,b".
+                        // comma-separated piece, each element holding its piece. For example,
+                        // "a,b" yields two elements, one with "a" and one with "b".
                         if (filteredVariable.Value.Contains(","))
                         {
                             amount = amount + filteredVariable.Value + "-";
                             var values = filteredVariable.Value.Split(Convert.ToChar(","));
 
-                            customFields = values.Aggregate(customFields, (current, itr) => current + ("<" + filteredVariable.FieldName + ">" + XmlEscape(filteredVariable.Value) + "</" + filteredVariable.FieldName + ">"));
+                            customFields = values.Aggregate(customFields, (current, itr) => current + ("<" + filteredVariable.FieldName + ">" + XmlEscape(itr) + "</" + filteredVariable.FieldName + ">"));
                         }
                         else
                         {
@@ -215,10 +216,11 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                         {
                             error_code = "-73500100";
                             status_description = "An unknown exception has occurred while sending post request. Exception: " + e.Message;
+                            throw;
                         }
                         finally
                         {
-                            requestWriter.Close();
+                            requestWriter?.Close();
                         }
                         HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
                         using (StreamReader responseReader = new StreamReader(webResponse.GetResponseStream()))
@@ -252,18 +254,25 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 {
                     if (error_code.EndsWith("1"))
                     {
-                        XDocument responseDoc = XDocument.Parse(gateway_response);
-                        XElement origElement = responseDoc.XPathSelectElement("//response").XPathSelectElement("//receipt");
-                        if (origElement != null)
+                        try
                         {
-                            // Approved only when AuthCode is present and parses as an integer
-                            // greater than zero; a missing or empty AuthCode gives Failed. The
-                            // "//" paths search the whole document, not just the receipt element.
-                            sent_status = String.IsNullOrEmpty(origElement.XPathSelectElement("//AuthCode")?.Value) ? "Failed" : (int.Parse(origElement.XPathSelectElement("//AuthCode").Value) <= 0 ? "Failed" : "Approved");
-                            status_description = origElement.XPathSelectElement("//Message").Value;
-                            response_tracking_id = origElement.XPathSelectElement("//TransID").Value;
+                            XDocument responseDoc = XDocument.Parse(gateway_response);
+                            XElement origElement = responseDoc.XPathSelectElement("//response").XPathSelectElement("//receipt");
+                            if (origElement != null)
+                            {
+                                // Approved only when AuthCode parses as an integer greater than zero;
+                                // a missing, empty or non-numeric AuthCode gives Failed. The "//"
+                                // paths search the whole document, not just the receipt element.
+                                int authCode;
+                                sent_status = int.TryParse(origElement.XPathSelectElement("//AuthCode")?.Value, out authCode) && authCode > 0 ? "Approved" : "Failed";
+                                status_description = origElement.XPathSelectElement("//Message").Value;
+                                response_tracking_id = origElement.XPathSelectElement("//TransID").Value;
+                            }
                         }
-
+                        catch (Exception e)
+                        {
+                            status_description = "An unknown exception has occurred while parsing the response. Exception: " + e.Message;
+                        }
                     }
                 }
             }

@@ -199,7 +199,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 				#region Return URL
 
 				if (!string.IsNullOrEmpty(jsonInputDto.Gateway.ReturnUrl))
-					constUrl += "&return=" + jsonInputDto.Gateway.ReturnUrl;
+					constUrl += "&return=" + HttpUtility.UrlEncode(jsonInputDto.Gateway.ReturnUrl);
 
 				#endregion
 
@@ -229,11 +229,11 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 						{
 							item_number += (filteredVariable.Value + "-");
 							var filteredValue = filteredVariable.Value.Split(",".ToCharArray());
-							custom_var = filteredValue.Aggregate(custom_var, (current, itr) => current + "&" + filteredVariable.Value + "=" + itr);
+							custom_var = filteredValue.Aggregate(custom_var, (current, itr) => current + "&" + filteredVariable.FieldName + "=" + HttpUtility.UrlEncode(itr));
 						}
 						else
 						{
-							custom_var += "&" + filteredVariable.FieldName + "=" + filteredVariable.Value;
+							custom_var += "&" + filteredVariable.FieldName + "=" + HttpUtility.UrlEncode(filteredVariable.Value);
 						}
 					}
 				}
@@ -352,9 +352,17 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 
 			var mappedStatus = (status.ToLowerInvariant() == ("verified")) ? ("approved") : (status);
 
-			statusDetail = mappedStatus;
+			if (string.IsNullOrEmpty(statusDetail))
+				statusDetail = mappedStatus;
 
-			if (jsonInputDto.Transaction.AmountToPay != jsonInputDto.Transaction.GatewayAmount)
+			// A verified notification counts only for a completed payment of the amount sent, to the "business" account.
+			var notification = mappedStatus == "approved" ? HttpUtility.ParseQueryString(gatewayResponse) : null;
+			decimal notifiedAmount;
+			if (jsonInputDto.Transaction.AmountToPay != jsonInputDto.Transaction.GatewayAmount || (notification != null &&
+				(notification.Get("payment_status") != "Completed" ||
+				 !string.Equals(notification.Get("business"), jsonInputDto.Gateway.ConfVariables?.FirstOrDefault(a => a.VariableName == "business")?.Value, StringComparison.OrdinalIgnoreCase) ||
+				 !decimal.TryParse(notification.Get("mc_gross"), NumberStyles.Number, CultureInfo.InvariantCulture, out notifiedAmount) ||
+				 notifiedAmount != jsonInputDto.Transaction.GatewayAmount)))
 			{
 				mappedStatus = "Failed";
 				statusDetail = "Invalid access or hacking attempt, transaction cannot be validated in database";

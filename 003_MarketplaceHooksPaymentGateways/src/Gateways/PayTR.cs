@@ -5,6 +5,7 @@ using Marketplace.Hooks.PaymentGateways.DTOs;
 using Newtonsoft.Json;
 using System.Linq;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.Web;
 using System.Web.Script.Serialization;
 using System.Text;
@@ -54,9 +55,9 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 // Token request address, the live one by default
                 var tokenUrl = InputData.Gateway.ConfVariables.FirstOrDefault(a => a.VariableName == "token_url")?.Value ?? "https://www.paytr.com/odeme/api/get-token";
 
-                // decimal.ToInt32 truncates toward zero, so 12.99 becomes 12. This same integer is
-                // used in the basket, the form and the hash.
-                int amount = decimal.ToInt32(InputData.Transaction.GatewayAmount);
+                // The amount goes in the minor unit, so 12.99 becomes 1299. This same integer is
+                // used in the form and the hash; the basket carries the price itself.
+                int amount = decimal.ToInt32(decimal.Round(InputData.Transaction.GatewayAmount * 100, MidpointRounding.AwayFromZero));
                 var currency = "TL";
                 if (InputData.Transaction.CurrencyCode != null) currency = InputData.Transaction.CurrencyCode;
 
@@ -69,7 +70,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 if (!string.IsNullOrWhiteSpace(InputData.Gateway.Flag)) orderNo = orderNo + "PAYTRSEPARATOR" + InputData.Gateway.Flag; // Shop-id
                 var userIp = InputData.UserProfile.UserIpAddress;
                 // The basket is one line carrying the full amount with quantity 1.
-                object[][] basket = { new object[] { "Marketplace Payment", amount, 1 } };
+                object[][] basket = { new object[] { "Marketplace Payment", InputData.Transaction.GatewayAmount.ToString("0.00", CultureInfo.InvariantCulture), 1 } };
                 var basketNoEncoded = basket;
                 var userMail = InputData.UserProfile.EmailAddress;
                 #endregion
@@ -100,6 +101,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 // any sent value makes the token mismatch.
                 HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(merchantKey));
                 byte[] b = hmac.ComputeHash(Encoding.UTF8.GetBytes(hashSTR));
+                hmac.Dispose();
                 payment["paytr_token"] = Convert.ToBase64String(b);
 
                 //Default Parameters
@@ -136,10 +138,11 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                     var result = Encoding.UTF8.GetString(RawResponse);
                     dynamic JSON_RESULT = Newtonsoft.Json.Linq.JToken.Parse(result);
                     // The token is copied into RedirectionUrl only when the reply status is
-                    // "success". Otherwise it stays empty while the error code still reports
-                    // success.
+                    // "success". Otherwise the refusal and its reason are reported as an error.
                     if (JSON_RESULT.status == "success")
                         redirectionUrl = JSON_RESULT.token;
+                    else
+                        throw new WebException("Token request refused: " + JSON_RESULT.reason);
                 }
 
                 errorCode = "73500261";
@@ -207,6 +210,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 string hashSTR = merchantOid + merchantSalt + payStatus + amount;
                 HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(merchantKey));
                 byte[] b = hmac.ComputeHash(Encoding.UTF8.GetBytes(hashSTR));
+                hmac.Dispose();
                 string paytrHash = Convert.ToBase64String(b);
 
                 #region [ Hash Control ]

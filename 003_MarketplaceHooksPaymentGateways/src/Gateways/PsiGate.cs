@@ -3,8 +3,10 @@ using Marketplace.Hooks.PaymentGateways.Common;
 using Marketplace.Hooks.PaymentGateways.DTOs;
 using Newtonsoft.Json;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Web;
 using System.Xml.Linq;
 using System.Xml.XPath;
@@ -30,7 +32,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 if (string.IsNullOrWhiteSpace(request.Gateway.GatewayUrl) && !string.IsNullOrEmpty(GatewayUrl))
                     request.Gateway.GatewayUrl = GatewayUrl;
 
-                blockString += "<Subtotal>" + HttpUtility.HtmlEncode(request.Transaction.GatewayAmount) + "</Subtotal>";
+                blockString += "<Subtotal>" + HttpUtility.HtmlEncode(request.Transaction.GatewayAmount.ToString(CultureInfo.InvariantCulture)) + "</Subtotal>";
                 blockString += "<PaymentType>CC</PaymentType>";
 
                 if (request.Transaction.PaymentTypeName != null)
@@ -133,7 +135,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(request.Gateway.GatewayUrl);
                         req.ContentType = "application/x-www-form-urlencoded";
                         req.Method = "POST";
-                        req.ContentLength = blockString.Length;
+                        req.ContentLength = Encoding.UTF8.GetByteCount(blockString);
                         StreamWriter stOut = null;
                         try
                         {
@@ -143,6 +145,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                         catch (Exception)
                         {
                             errorCode = "-73500100";
+                            throw;
                         }
                         finally
                         {

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Web;
 using Marketplace.Hooks.Interfaces.PaymentGateways;
 using Marketplace.Hooks.PaymentGateways.DTOs;
@@ -92,7 +95,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 
 				if (!string.IsNullOrEmpty(BillingEmail))
 					if (jsonInputDto.UserProfile.EmailAddress != null)
-						redirectUrl += "&" + BillingEmail + "=" + jsonInputDto.UserProfile.EmailAddress.ToString();
+						redirectUrl += "&" + BillingEmail + "=" + HttpUtility.UrlEncode(jsonInputDto.UserProfile.EmailAddress.ToString());
 
 				#endregion
 
@@ -112,24 +115,25 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 								decimal.Parse(jsonInputDto.Transaction.AmountToPay.ToString()),
 								int.Parse(DecimalPosition), MidpointRounding.AwayFromZero);
 							jsonInputDto.Transaction.GatewayAmount = Math.Round(
-								decimal.Parse(jsonInputDto.Transaction.AmountToPay.ToString()),
+								decimal.Parse(jsonInputDto.Transaction.GatewayAmount.ToString()),
 								int.Parse(DecimalPosition), MidpointRounding.AwayFromZero);
-							redirectUrl += "&" + Amount + "=" + jsonInputDto.Transaction.GatewayAmount.ToString();
+							redirectUrl += "&" + Amount + "=" + jsonInputDto.Transaction.GatewayAmount.ToString(CultureInfo.InvariantCulture);
 						}
 					}
 					else
-						redirectUrl += "&" + Amount + "=" + jsonInputDto.Transaction.GatewayAmount.ToString();
+						redirectUrl += "&" + Amount + "=" + jsonInputDto.Transaction.GatewayAmount.ToString(CultureInfo.InvariantCulture);
 				}
 
 				#endregion
 
 				#region Custom Variables
 
+				// The secret word only checks the status post's signature and is never sent.
 				var confVariables = jsonInputDto.Gateway.ConfVariables;
 				if (confVariables != null)
 				{
 					redirectUrl = confVariables.Where(
-						item => !string.IsNullOrEmpty(item.VariableName.ToString()) && !string.IsNullOrEmpty(item.Value.ToString())).Aggregate(redirectUrl, (current,
+						item => !string.IsNullOrEmpty(item.VariableName.ToString()) && !string.IsNullOrEmpty(item.Value.ToString()) && item.VariableName != "secret_word").Aggregate(redirectUrl, (current,
 						item) => current + "&" + item.VariableName.ToString() + "=" + item.Value.ToString());
 				}
 
@@ -139,7 +143,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 
 				if (jsonInputDto.Gateway.ReturnUrl != null && jsonInputDto.Gateway.Name != null)
 				{
-					redirectUrl += ("&return_url=" + jsonInputDto.Gateway.ReturnUrl);
+					redirectUrl += ("&return_url=" + HttpUtility.UrlEncode(jsonInputDto.Gateway.ReturnUrl));
 				}
 
 				#endregion
@@ -190,7 +194,18 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 				var returnedTransactionId = httpRequestReturned.Get("mb_transaction_id");
 				var holdTransactionId = httpRequestReturned.Get("transaction_id");
 
-				if (returnedTransactionId.Equals(holdTransactionId))
+				// The status post is signed: md5sig is the upper-case hex MD5 of merchant_id, transaction_id, the MD5 of
+				// the "secret_word", mb_amount, mb_currency and status. Status 2 is a processed payment.
+				var secretWord = jsonInputDto.Gateway.ConfVariables.FirstOrDefault(a => a.VariableName == "secret_word")?.Value;
+				string signature;
+				using (var md5 = MD5.Create())
+				{
+					var secretHash = BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(secretWord))).Replace("-", "");
+					signature = BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(httpRequestReturned.Get("merchant_id") + holdTransactionId + secretHash +
+						httpRequestReturned.Get("mb_amount") + httpRequestReturned.Get("mb_currency") + httpRequestReturned.Get("status")))).Replace("-", "");
+				}
+
+				if (returnedTransactionId.Equals(holdTransactionId) && httpRequestReturned.Get("status") == "2" && signature == httpRequestReturned.Get("md5sig"))
 				{
 					status = "Approved";
 				}
