@@ -104,17 +104,17 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                     }
                 }
                 if (!string.IsNullOrEmpty(TransactionId))
-                    request = request + "&" + "" + "=" + requestDto.Transaction.TransactionId;
+                    request = request + "&" + TransactionId + "=" + requestDto.Transaction.TransactionId;
 
-                if (!string.IsNullOrEmpty(ItemName) && requestDto.UserProfile.ExpiryMonth != null)
+                if (!string.IsNullOrEmpty(ExpiryMonth) && requestDto.UserProfile.ExpiryMonth != null)
                 {
-                    request = request + "&" + ItemName + "=" + requestDto.UserProfile.ExpiryMonth.ToString();
+                    request = request + "&" + ExpiryMonth + "=" + requestDto.UserProfile.ExpiryMonth.ToString();
                 }
 
                 if (!string.IsNullOrEmpty(ExpiryYear) && requestDto.UserProfile.ExpiryYear != null)
                 {
                     var expiryStrDate = Helper.FormatDate(ExpDateFormat, requestDto.UserProfile.ExpiryYear.ToString());
-                    request = request + "&" + "" + "=" + expiryStrDate;
+                    request = request + "&" + ExpiryYear + "=" + expiryStrDate;
                 }
 
                 if (!string.IsNullOrEmpty(CurrencyCode) && requestDto.Transaction.CurrencyCode != null)
@@ -185,13 +185,13 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                     {
                         ServicePointManager.Expect100Continue = true;
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                        var request1 = (HttpWebRequest)WebRequest.Create(requestDto.Gateway.GatewayUrl);
-                        request1.ContentType = "application/x-www-form-urlencoded";
-                        request1.Method = "POST";
-                        request1.ContentLength = Encoding.UTF8.GetByteCount(request);
+                        var webRequest = (HttpWebRequest)WebRequest.Create(requestDto.Gateway.GatewayUrl);
+                        webRequest.ContentType = "application/x-www-form-urlencoded";
+                        webRequest.Method = "POST";
+                        webRequest.ContentLength = Encoding.UTF8.GetByteCount(request);
                         try
                         {
-                            stmW = new StreamWriter(request1.GetRequestStream());
+                            stmW = new StreamWriter(webRequest.GetRequestStream());
                             stmW.Write(request);
                         }
                         catch (Exception exp)
@@ -205,8 +205,8 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                             stmW?.Close();
                         }
 
-                        var response1 = (HttpWebResponse)request1.GetResponse();
-                        using (StreamReader streamReader = new StreamReader(response1.GetResponseStream()))
+                        var webResponse = (HttpWebResponse)webRequest.GetResponse();
+                        using (StreamReader streamReader = new StreamReader(webResponse.GetResponseStream()))
                         {
                             response = streamReader.ReadToEnd();
                             streamReader.Close();
