@@ -1,5 +1,6 @@
 using Marketplace.Hooks.Interfaces.PaymentGateways;
 using Marketplace.Hooks.PaymentGateways.Common;
+using Marketplace.Hooks.PaymentGateways.Common.Constants;
 using Marketplace.Hooks.PaymentGateways.DTOs;
 using Newtonsoft.Json;
 using System;
@@ -51,7 +52,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
             string errorCode = "73500260";
             string statusDetail = "Payment not registered successfully.";
             string request = string.Empty;
-            string status = "Failed";
+            string status = Status.Failed;
             string gatewayTransactionId = string.Empty;
             string response = string.Empty;
 
@@ -239,7 +240,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                         statusDetail = rstr.Length > 3 ? rstr[3] : "The gateway's response could not be read.";
                         if (rstr.Length > 3 && rstr[0].Contains("1"))
                         {
-                            status = "Approved";
+                            status = Status.Approved;
                             errorCode = "73500261";
                             if (rstr.Length > 6) gatewayTransactionId = rstr[6];
                         }

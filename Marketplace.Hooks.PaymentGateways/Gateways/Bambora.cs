@@ -1,5 +1,6 @@
 using Marketplace.Hooks.Interfaces.PaymentGateways;
 using Marketplace.Hooks.PaymentGateways.Common;
+using Marketplace.Hooks.PaymentGateways.Common.Constants;
 using Marketplace.Hooks.PaymentGateways.DTOs;
 using Newtonsoft.Json;
 using System;
@@ -20,7 +21,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
             string errorCode = "73500260";
             string statusDetail = "Payment not registered successfully.";
             string gatewayTransactionId = string.Empty;
-            string status = "Failed";
+            string status = Status.Failed;
             string response = "";
             string payload = "{ ";
             string passCode = "";
@@ -145,7 +146,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                     if (responseObj.approved.ToString() == "1")
                     {
                         gatewayTransactionId = responseObj.id;
-                        status = "Approved";
+                        status = Status.Approved;
                         errorCode = "73500261";
                     }
                 }

@@ -1,5 +1,6 @@
 using Marketplace.Hooks.Interfaces.PaymentGateways;
 using Marketplace.Hooks.PaymentGateways.Common;
+using Marketplace.Hooks.PaymentGateways.Common.Constants;
 using Marketplace.Hooks.PaymentGateways.DTOs;
 using System;
 using System.Collections.Generic;
@@ -40,7 +41,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
             string error_code = "73500260";
             string status_description = "Payment not registered successfully.";
             string gateway_response = string.Empty;
-            string sent_status = "Failed";
+            string sent_status = Status.Failed;
             string response_tracking_id = string.Empty;
 
             string gateway_request;
@@ -264,7 +265,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                                 // a missing, empty or non-numeric AuthCode gives Failed. The "//"
                                 // paths search the whole document, not just the receipt element.
                                 int authCode;
-                                sent_status = int.TryParse(origElement.XPathSelectElement("//AuthCode")?.Value, out authCode) && authCode > 0 ? "Approved" : "Failed";
+                                sent_status = int.TryParse(origElement.XPathSelectElement("//AuthCode")?.Value, out authCode) && authCode > 0 ? Status.Approved : Status.Failed;
                                 status_description = origElement.XPathSelectElement("//Message").Value;
                                 response_tracking_id = origElement.XPathSelectElement("//TransID").Value;
                             }

@@ -4,6 +4,7 @@ using System.Web;
 using Marketplace.Hooks.Interfaces.PaymentGateways;
 using Marketplace.Hooks.PaymentGateways.DTOs;
 using Marketplace.Hooks.PaymentGateways.Common;
+using Marketplace.Hooks.PaymentGateways.Common.Constants;
 using System.Net;
 using System.IO;
 using Newtonsoft.Json;
@@ -284,7 +285,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 		public string ParseResponse(string gatewayResponse, string jsonInput)
 		{
 			var jsonInputDto = JsonConvert.DeserializeObject<RequestDto>(jsonInput);
-			string status = "Failed";
+			string status = Status.Failed;
 			string statusDetail = "";
 			try
 			{
@@ -316,7 +317,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 					}
 					catch (Exception ex)
 					{
-						status = "Failed";
+						status = Status.Failed;
 						statusDetail = "Exception occurred while sending Post request back to the Gateway. Exception = " + ex.Message;
 					}
 					finally
@@ -342,7 +343,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 			}
 			catch (Exception ex)
 			{
-				status = "Failed";
+				status = Status.Failed;
 				statusDetail = "Exception occurred while sending Post request back to the Gateway. Exception = " + ex.Message;
 
 			}
@@ -364,7 +365,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 				 !decimal.TryParse(notification.Get("mc_gross"), NumberStyles.Number, CultureInfo.InvariantCulture, out notifiedAmount) ||
 				 notifiedAmount != jsonInputDto.Transaction.GatewayAmount)))
 			{
-				mappedStatus = "Failed";
+				mappedStatus = Status.Failed;
 				statusDetail = "Invalid access or hacking attempt, transaction cannot be validated in database";
 				Logger.Log(jsonInputDto.Logging, "Error Description: " + statusDetail);
 			}

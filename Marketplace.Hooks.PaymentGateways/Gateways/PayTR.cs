@@ -1,6 +1,7 @@
 using System;
 using Marketplace.Hooks.Interfaces.PaymentGateways;
 using Marketplace.Hooks.PaymentGateways.Common;
+using Marketplace.Hooks.PaymentGateways.Common.Constants;
 using Marketplace.Hooks.PaymentGateways.DTOs;
 using Newtonsoft.Json;
 using System.Linq;
@@ -185,7 +186,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
             var InputData = JsonConvert.DeserializeObject<RequestDto>(jsonInput);
             string transactionId = string.Empty;
             string signUpUUId = string.Empty;
-            string status = "Failed";
+            string status = Status.Failed;
             string errordescription = "";
 
             #region [ Hash Control ]
@@ -217,7 +218,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 // A missing hash field throws here and is handled by the catch below as Failed.
                 if (hash.ToString() != paytrHash)
                 {
-                    status = "Failed";
+                    status = Status.Failed;
                     errordescription = "PAYTR notification failed: bad hash";
                     Logger.Log(InputData.Logging, "Error Description: " + errordescription);
                 }
@@ -230,9 +231,9 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                         transactionId = merchantOid.Split(new[] { "PAYTRSEPARATOR" }, StringSplitOptions.None)[0];
 
                         if ((merchantOid.Split(new[] { "PAYTRSEPARATOR" }, StringSplitOptions.None)).Length > 1) signUpUUId = merchantOid.Split(new[] { "PAYTRSEPARATOR" }, StringSplitOptions.None)[1];
-                        status = "Approved";
+                        status = Status.Approved;
                     }
-                    else status = "Failed";
+                    else status = Status.Failed;
                 }
                 #endregion
 
@@ -241,7 +242,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
             {
                 // Any exception, including missing configuration or fields, leaves the order
                 // Failed.
-                status = "Failed";
+                status = Status.Failed;
                 errordescription = "Invalid access or hacking attempt, transaction cannot be validated in database";
                 Logger.Log(InputData.Logging, "Error Description: " + errordescription);
             }

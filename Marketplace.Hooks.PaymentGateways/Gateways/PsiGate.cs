@@ -1,5 +1,6 @@
 using Marketplace.Hooks.Interfaces.PaymentGateways;
 using Marketplace.Hooks.PaymentGateways.Common;
+using Marketplace.Hooks.PaymentGateways.Common.Constants;
 using Marketplace.Hooks.PaymentGateways.DTOs;
 using Newtonsoft.Json;
 using System;
@@ -23,7 +24,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
             string errorCode = "73500260";
             string errorDescription = "Payment not registered successfully.";
             string responseJson = "";
-            string processorStatus = "Failed";
+            string processorStatus = Status.Failed;
             string orderId = string.Empty;
             string blockString = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Order>";
 

@@ -8,6 +8,7 @@ using System.Web;
 using Marketplace.Hooks.Interfaces.PaymentGateways;
 using Marketplace.Hooks.PaymentGateways.DTOs;
 using Marketplace.Hooks.PaymentGateways.Common;
+using Marketplace.Hooks.PaymentGateways.Common.Constants;
 using Newtonsoft.Json;
 
 namespace Marketplace.Hooks.PaymentGateways.Gateways
@@ -185,7 +186,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 		public string ParseResponse(string gatewayResponse, string jsonInput)
 		{
 			var jsonInputDto = JsonConvert.DeserializeObject<RequestDto>(jsonInput);
-			string status = "Failed";
+			string status = Status.Failed;
 			string statusDetail = "";
 			try
 			{
@@ -207,18 +208,18 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 
 				if (returnedTransactionId.Equals(holdTransactionId) && httpRequestReturned.Get("status") == "2" && signature == httpRequestReturned.Get("md5sig"))
 				{
-					status = "Approved";
+					status = Status.Approved;
 				}
 				else
 				{
-					status = "Failed";
+					status = Status.Failed;
 					statusDetail = "Invalid access or hacking attempt, transaction cannot be validated in database";
 					Logger.Log(jsonInputDto.Logging, "Error Description: " + statusDetail);
 				}
 			}
 			catch
 			{
-				status = "Failed";
+				status = Status.Failed;
 				statusDetail = "Invalid access or hacking attempt, transaction cannot be validated in database";
 				Logger.Log(jsonInputDto.Logging, "Error Description: " + statusDetail);
 			}
