@@ -95,7 +95,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 {
                     if (!string.IsNullOrEmpty(DecimalPosition) && int.Parse(DecimalPosition) > 0)
                     {
-                        decimal actualAmount = decimal.Round(decimal.Parse(requestDto.Transaction.GatewayAmount.ToString()), int.Parse(DecimalPosition), MidpointRounding.AwayFromZero);
+                        decimal actualAmount = decimal.Round(requestDto.Transaction.GatewayAmount, int.Parse(DecimalPosition), MidpointRounding.AwayFromZero);
                         requestDto.Transaction.GatewayAmount = actualAmount;
                         request = request + "&" + Amount + "=" + actualAmount.ToString(CultureInfo.InvariantCulture);
                     }
@@ -147,13 +147,11 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 
                 if (requestDto.Gateway.CustomFields != null)
                 {
-                    string variableNameOrginal = string.Empty;
                     string fieldsList = string.Empty;
                     foreach (CustomVariableDto filteredVariable in requestDto.Gateway.CustomFields)
                     {
                         if (filteredVariable.Value.Contains(","))
                         {
-                            variableNameOrginal = variableNameOrginal + filteredVariable.Value + "-";
                             string[] fields = filteredVariable.Value.Split(",".ToCharArray());
                             fieldsList = fields.Aggregate(fieldsList, (current, itr) => current + ("&" + filteredVariable.FieldName + "=" + HttpUtility.UrlEncode(itr)));
                         }

@@ -44,13 +44,10 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
             string sent_status = Status.Failed;
             string response_tracking_id = string.Empty;
 
-            string gateway_request;
-            List<ConfigDto> concat_gateway_field;
-
-            gateway_request = "<?xml version=\"1.0\"?><request>";
+            string gateway_request = "<?xml version=\"1.0\"?><request>";
             try
             {
-                concat_gateway_field = input_request_dto.Gateway.ConfVariables;
+                List<ConfigDto> concat_gateway_field = input_request_dto.Gateway.ConfVariables;
                 if (concat_gateway_field != null)
                 {
                     // Each configuration variable becomes its own element ahead of the transaction
@@ -62,29 +59,29 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 // The opening wrapper chosen here must match the closing one at the end. AUTH maps
                 // to preauth, CAPTURE to purchase and AUTHCAPTURE to completion. A null type
                 // defaults to purchase, and any other value gets no wrapper at all.
-                if ((input_request_dto.Transaction.PaymentTypeName) != null)
+                if (input_request_dto.Transaction.PaymentTypeName != null)
                 {
                     if (input_request_dto.Transaction.PaymentTypeName == "AUTH")
                         gateway_request += "<preauth>";
-                    else if ((input_request_dto.Transaction.PaymentTypeName) == "CAPTURE")
+                    else if (input_request_dto.Transaction.PaymentTypeName == "CAPTURE")
                         gateway_request += "<purchase>";
-                    else if ((input_request_dto.Transaction.PaymentTypeName) == "AUTHCAPTURE")
+                    else if (input_request_dto.Transaction.PaymentTypeName == "AUTHCAPTURE")
                     {
                         gateway_request += "<completion>";
 
                         // A completion points back at the earlier transaction through txn_number,
                         // taken from GatewayTransactionId.
-                        if ((input_request_dto.Transaction.GatewayTransactionId) != null)
+                        if (input_request_dto.Transaction.GatewayTransactionId != null)
                             gateway_request = gateway_request + "<txn_number>" + XmlEscape(input_request_dto.Transaction.GatewayTransactionId) + "</txn_number>";
                     }
                 }
                 else { gateway_request += "<purchase>"; }
                 gateway_request += "<crypt_type>1</crypt_type>";
 
-                if ((input_request_dto.Transaction.TransactionId) != null)
+                if (input_request_dto.Transaction.TransactionId != null)
                     gateway_request = gateway_request + "<order_id>" + XmlEscape(input_request_dto.Transaction.TransactionId) + "</order_id>";
 
-                if ((input_request_dto.UserProfile.UserName) != null)
+                if (input_request_dto.UserProfile.UserName != null)
                     gateway_request = gateway_request + "<cust_id>" + XmlEscape(input_request_dto.UserProfile.UserName) + "</cust_id>";
 
                 // A completion sends comp_amount instead of amount. An amount of zero or less adds
@@ -95,47 +92,46 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                     else
                         gateway_request = gateway_request + "<amount>" + input_request_dto.Transaction.GatewayAmount.ToString(CultureInfo.InvariantCulture) + "</amount>";
 
-                if ((input_request_dto.UserProfile.CreditCardNo) != null)
+                if (input_request_dto.UserProfile.CreditCardNo != null)
                     gateway_request = gateway_request + "<pan>" + XmlEscape(input_request_dto.UserProfile.CreditCardNo) + "</pan>";
 
                 // Both month and year are needed. Helper.FormatDate turns them into the YYMM form.
                 if (input_request_dto.UserProfile.ExpiryMonth != null && input_request_dto.UserProfile.ExpiryYear != null)
-                    gateway_request = gateway_request + "<expdate>" + XmlEscape(Helper.FormatDate("YYMM", (input_request_dto.UserProfile.ExpiryMonth).ToString(), (input_request_dto.UserProfile.ExpiryYear).ToString())) + "</expdate>";
+                    gateway_request = gateway_request + "<expdate>" + XmlEscape(Helper.FormatDate("YYMM", input_request_dto.UserProfile.ExpiryMonth.ToString(), input_request_dto.UserProfile.ExpiryYear.ToString())) + "</expdate>";
 
                 // The cust_info block wraps the name, address and contact fields plus any custom
                 // fields, and is closed before the transaction wrapper.
                 gateway_request += "<cust_info>";
-                if ((input_request_dto.UserProfile.FirstName) != null)
+                if (input_request_dto.UserProfile.FirstName != null)
                     gateway_request = gateway_request + "<first_name>" + XmlEscape(input_request_dto.UserProfile.FirstName) + "</first_name>";
 
-                if ((input_request_dto.UserProfile.LastName) != null)
+                if (input_request_dto.UserProfile.LastName != null)
                     gateway_request = gateway_request + "<last_name>" + XmlEscape(input_request_dto.UserProfile.LastName) + "</last_name>";
 
-                if ((input_request_dto.UserProfile.AddressLine1) != null)
+                if (input_request_dto.UserProfile.AddressLine1 != null)
                     gateway_request = gateway_request + "<address>" + XmlEscape(input_request_dto.UserProfile.AddressLine1) + "</address>";
 
-                if ((input_request_dto.UserProfile.City) != null)
+                if (input_request_dto.UserProfile.City != null)
                     gateway_request = gateway_request + "<city>" + XmlEscape(input_request_dto.UserProfile.City) + "</city>";
 
-                if ((input_request_dto.UserProfile.State) != null)
+                if (input_request_dto.UserProfile.State != null)
                     gateway_request = gateway_request + "<province>" + XmlEscape(input_request_dto.UserProfile.State) + "</province>";
 
-                if ((input_request_dto.UserProfile.Country) != null)
+                if (input_request_dto.UserProfile.Country != null)
                     gateway_request = gateway_request + "<country>" + XmlEscape(input_request_dto.UserProfile.Country) + "</country>";
 
-                if ((input_request_dto.UserProfile.ZipCode) != null)
+                if (input_request_dto.UserProfile.ZipCode != null)
                     gateway_request = gateway_request + "<postal_code>" + XmlEscape(input_request_dto.UserProfile.ZipCode) + "</postal_code>";
 
-                if ((input_request_dto.UserProfile.PhoneNo) != null)
+                if (input_request_dto.UserProfile.PhoneNo != null)
                     gateway_request = gateway_request + "<phone_number>" + XmlEscape(input_request_dto.UserProfile.PhoneNo) + "</phone_number>";
 
-                if ((input_request_dto.UserProfile.FaxNo) != null)
+                if (input_request_dto.UserProfile.FaxNo != null)
                     gateway_request = gateway_request + "<fax>" + XmlEscape(input_request_dto.UserProfile.FaxNo) + "</fax>";
 
-                if ((input_request_dto.UserProfile.EmailAddress) != null)
+                if (input_request_dto.UserProfile.EmailAddress != null)
                     gateway_request = gateway_request + "<email>" + XmlEscape(input_request_dto.UserProfile.EmailAddress) + "</email>";
 
-                string amount = string.Empty;
                 string customFields = string.Empty;
 
                 if (input_request_dto.Gateway.CustomFields != null)
@@ -147,8 +143,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                         // "a,b" yields two elements, one with "a" and one with "b".
                         if (filteredVariable.Value.Contains(","))
                         {
-                            amount = amount + filteredVariable.Value + "-";
-                            var values = filteredVariable.Value.Split(Convert.ToChar(","));
+                            var values = filteredVariable.Value.Split(',');
 
                             customFields = values.Aggregate(customFields, (current, itr) => current + ("<" + filteredVariable.FieldName + ">" + XmlEscape(itr) + "</" + filteredVariable.FieldName + ">"));
                         }
@@ -163,13 +158,13 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                     gateway_request += customFields;
                 gateway_request += "</cust_info>";
 
-                if ((input_request_dto.Transaction.PaymentTypeName) != null)
+                if (input_request_dto.Transaction.PaymentTypeName != null)
                 {
                     if (input_request_dto.Transaction.PaymentTypeName == "AUTH")
                         gateway_request += "</preauth>";
-                    else if ((input_request_dto.Transaction.PaymentTypeName) == "CAPTURE")
+                    else if (input_request_dto.Transaction.PaymentTypeName == "CAPTURE")
                         gateway_request += "</purchase>";
-                    else if ((input_request_dto.Transaction.PaymentTypeName) == "AUTHCAPTURE")
+                    else if (input_request_dto.Transaction.PaymentTypeName == "AUTHCAPTURE")
                         gateway_request += "</completion>";
                 }
                 else { gateway_request += "</purchase>"; }
@@ -289,8 +284,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 GatewayTransactionId = response_tracking_id,
                 RedirectionUrl = null
             };
-            string hook_response;
-            hook_response = Newtonsoft.Json.JsonConvert.SerializeObject(response);
+            string hook_response = Newtonsoft.Json.JsonConvert.SerializeObject(response);
 
             Logger.Log(input_request_dto.Logging, "Hook Response: " + hook_response);
 

@@ -159,10 +159,10 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 				{
 					if (!string.IsNullOrEmpty(DecimalPosition) && int.Parse(DecimalPosition) > 0)
 					{
-						decimal newAmount = Math.Round(decimal.Parse(jsonInputDto.Transaction.GatewayAmount.ToString()),
+						decimal newAmount = Math.Round(jsonInputDto.Transaction.GatewayAmount,
 												int.Parse(DecimalPosition), MidpointRounding.AwayFromZero);
 						jsonInputDto.Transaction.GatewayAmount = newAmount;
-						constUrl += "&" + Amount + "=" + (newAmount).ToString(CultureInfo.InvariantCulture);
+						constUrl += "&" + Amount + "=" + newAmount.ToString(CultureInfo.InvariantCulture);
 					}
 					else
 					{
@@ -219,16 +219,14 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 				#endregion
 
 				#region Item_Number/Custom
-				var item_number = string.Empty;
 				var custom_var = string.Empty;
 				if (jsonInputDto.Gateway.CustomFields != null)
 				{
 					foreach (var filteredVariable in jsonInputDto.Gateway.CustomFields)
 					{
 						//custom and item_number for PayPal
-						if((filteredVariable.Value.Contains(",")))
+						if (filteredVariable.Value.Contains(","))
 						{
-							item_number += (filteredVariable.Value + "-");
 							var filteredValue = filteredVariable.Value.Split(",".ToCharArray());
 							custom_var = filteredValue.Aggregate(custom_var, (current, itr) => current + "&" + filteredVariable.FieldName + "=" + HttpUtility.UrlEncode(itr));
 						}
@@ -351,7 +349,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 			Logger.Log(jsonInputDto.Logging, "Error Description: " + statusDetail);
 			Logger.Log(jsonInputDto.Logging, "Response: " + status);
 
-			var mappedStatus = (status.ToLowerInvariant() == ("verified")) ? ("approved") : (status);
+			var mappedStatus = status.ToLowerInvariant() == "verified" ? "approved" : status;
 
 			if (string.IsNullOrEmpty(statusDetail))
 				statusDetail = mappedStatus;

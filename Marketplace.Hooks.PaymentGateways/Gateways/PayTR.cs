@@ -72,7 +72,6 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 var userIp = InputData.UserProfile.UserIpAddress;
                 // The basket is one line carrying the full amount with quantity 1.
                 object[][] basket = { new object[] { "Marketplace Payment", InputData.Transaction.GatewayAmount.ToString("0.00", CultureInfo.InvariantCulture), 1 } };
-                var basketNoEncoded = basket;
                 var userMail = InputData.UserProfile.EmailAddress;
                 #endregion
 
@@ -86,7 +85,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 payment["email"] = userMail;
                 payment["payment_amount"] = amount.ToString();
                 var serializer = new JavaScriptSerializer();
-                string basketJson = serializer.Serialize(basketNoEncoded);
+                string basketJson = serializer.Serialize(basket);
                 // The basket is sent as Base64 of its JSON, and this exact Base64 string is also
                 // part of the hashed text.
                 var user_basket = Convert.ToBase64String(Encoding.UTF8.GetBytes(basketJson));
@@ -173,8 +172,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 RedirectionUrl = redirectionUrl
             };
 
-            string hook_response;
-            hook_response = JsonConvert.SerializeObject(response);
+            string hook_response = JsonConvert.SerializeObject(response);
 
             Logger.Log(InputData.Logging, "Hook Response: " + hook_response);
 
@@ -230,7 +228,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                         // SignUpUUId.
                         transactionId = merchantOid.Split(new[] { "PAYTRSEPARATOR" }, StringSplitOptions.None)[0];
 
-                        if ((merchantOid.Split(new[] { "PAYTRSEPARATOR" }, StringSplitOptions.None)).Length > 1) signUpUUId = merchantOid.Split(new[] { "PAYTRSEPARATOR" }, StringSplitOptions.None)[1];
+                        if (merchantOid.Split(new[] { "PAYTRSEPARATOR" }, StringSplitOptions.None).Length > 1) signUpUUId = merchantOid.Split(new[] { "PAYTRSEPARATOR" }, StringSplitOptions.None)[1];
                         status = Status.Approved;
                     }
                     else status = Status.Failed;
@@ -262,8 +260,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 StatusDetail = errordescription,
                 RedirectionUrl = null
             };
-            string hook_response;
-            hook_response = JsonConvert.SerializeObject(response);
+            string hook_response = JsonConvert.SerializeObject(response);
 
             Logger.Log(InputData.Logging, "Hook Response: " + hook_response);
 

@@ -106,20 +106,17 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 					if (jsonInputDto.Transaction.CurrencyCode != null)
 						redirectUrl += "&" + Currency + "=" + jsonInputDto.Transaction.CurrencyCode.ToString();
 
-				if (!string.IsNullOrEmpty(Amount) && jsonInputDto.Transaction.GatewayAmount != null)
+				if (!string.IsNullOrEmpty(Amount))
 				{
 					if (!string.IsNullOrEmpty(DecimalPosition) && int.Parse(DecimalPosition) > 0)
 					{
-						if (jsonInputDto.Transaction.AmountToPay != null)
-						{
-							jsonInputDto.Transaction.AmountToPay = Math.Round(
-								decimal.Parse(jsonInputDto.Transaction.AmountToPay.ToString()),
-								int.Parse(DecimalPosition), MidpointRounding.AwayFromZero);
-							jsonInputDto.Transaction.GatewayAmount = Math.Round(
-								decimal.Parse(jsonInputDto.Transaction.GatewayAmount.ToString()),
-								int.Parse(DecimalPosition), MidpointRounding.AwayFromZero);
-							redirectUrl += "&" + Amount + "=" + jsonInputDto.Transaction.GatewayAmount.ToString(CultureInfo.InvariantCulture);
-						}
+						jsonInputDto.Transaction.AmountToPay = Math.Round(
+							jsonInputDto.Transaction.AmountToPay,
+							int.Parse(DecimalPosition), MidpointRounding.AwayFromZero);
+						jsonInputDto.Transaction.GatewayAmount = Math.Round(
+							jsonInputDto.Transaction.GatewayAmount,
+							int.Parse(DecimalPosition), MidpointRounding.AwayFromZero);
+						redirectUrl += "&" + Amount + "=" + jsonInputDto.Transaction.GatewayAmount.ToString(CultureInfo.InvariantCulture);
 					}
 					else
 						redirectUrl += "&" + Amount + "=" + jsonInputDto.Transaction.GatewayAmount.ToString(CultureInfo.InvariantCulture);
@@ -144,7 +141,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
 
 				if (jsonInputDto.Gateway.ReturnUrl != null && jsonInputDto.Gateway.Name != null)
 				{
-					redirectUrl += ("&return_url=" + HttpUtility.UrlEncode(jsonInputDto.Gateway.ReturnUrl));
+					redirectUrl += "&return_url=" + HttpUtility.UrlEncode(jsonInputDto.Gateway.ReturnUrl);
 				}
 
 				#endregion
