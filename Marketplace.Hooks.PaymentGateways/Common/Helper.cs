@@ -113,14 +113,14 @@ namespace Marketplace.Hooks.PaymentGateways.Common
             return retVal;
         }
 
-        public static object ConvertFromXml(string xmlData, Type ojbType)
+        public static object ConvertFromXml(string xmlData, Type objType)
         {
             // A plain object comes back when parsing fails, so callers must check the type before
             // casting.
             object obj = new object();
             try
             {
-                XmlSerializer ser = new XmlSerializer(ojbType);
+                XmlSerializer ser = new XmlSerializer(objType);
                 byte[] bytes = Encoding.UTF8.GetBytes(xmlData);
                 MemoryStream memStream = new MemoryStream(bytes);
                 // With a null resolver, external entities and DTDs referenced by the input are

@@ -47,13 +47,13 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
             string gateway_request = "<?xml version=\"1.0\"?><request>";
             try
             {
-                List<ConfigDto> concat_gateway_field = input_request_dto.Gateway.ConfVariables;
-                if (concat_gateway_field != null)
+                List<ConfigDto> conf_variables = input_request_dto.Gateway.ConfVariables;
+                if (conf_variables != null)
                 {
                     // Each configuration variable becomes its own element ahead of the transaction
                     // element. Entries with an empty name or value are skipped. Only the value is
                     // escaped; the name is used as the tag.
-                    gateway_request = concat_gateway_field.Where(item => !String.IsNullOrEmpty(item.VariableName.ToString()) && !String.IsNullOrEmpty(item.Value.ToString())).Aggregate(gateway_request, (current, item) => current + ("<" + item.VariableName + ">" + XmlEscape(item.Value) + "</" + item.VariableName + ">"));
+                    gateway_request = conf_variables.Where(item => !String.IsNullOrEmpty(item.VariableName.ToString()) && !String.IsNullOrEmpty(item.Value.ToString())).Aggregate(gateway_request, (current, item) => current + ("<" + item.VariableName + ">" + XmlEscape(item.Value) + "</" + item.VariableName + ">"));
                 }
 
                 // The opening wrapper chosen here must match the closing one at the end. AUTH maps
@@ -253,16 +253,16 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                         try
                         {
                             XDocument responseDoc = XDocument.Parse(gateway_response);
-                            XElement origElement = responseDoc.XPathSelectElement("//response").XPathSelectElement("//receipt");
-                            if (origElement != null)
+                            XElement receiptElement = responseDoc.XPathSelectElement("//response").XPathSelectElement("//receipt");
+                            if (receiptElement != null)
                             {
                                 // Approved only when AuthCode parses as an integer greater than zero;
                                 // a missing, empty or non-numeric AuthCode gives Failed. The "//"
                                 // paths search the whole document, not just the receipt element.
                                 int authCode;
-                                sent_status = int.TryParse(origElement.XPathSelectElement("//AuthCode")?.Value, out authCode) && authCode > 0 ? Status.Approved : Status.Failed;
-                                status_description = origElement.XPathSelectElement("//Message").Value;
-                                response_tracking_id = origElement.XPathSelectElement("//TransID").Value;
+                                sent_status = int.TryParse(receiptElement.XPathSelectElement("//AuthCode")?.Value, out authCode) && authCode > 0 ? Status.Approved : Status.Failed;
+                                status_description = receiptElement.XPathSelectElement("//Message").Value;
+                                response_tracking_id = receiptElement.XPathSelectElement("//TransID").Value;
                             }
                         }
                         catch (Exception e)

@@ -23,85 +23,85 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
             RequestDto request = JsonConvert.DeserializeObject<RequestDto>(jsonInput);
             string errorCode = "73500260";
             string errorDescription = "Payment not registered successfully.";
-            string responseJson = "";
+            string responseXml = "";
             string processorStatus = Status.Failed;
             string orderId = string.Empty;
-            string blockString = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Order>";
+            string orderXml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Order>";
 
             try
             {
                 if (string.IsNullOrWhiteSpace(request.Gateway.GatewayUrl) && !string.IsNullOrEmpty(GatewayUrl))
                     request.Gateway.GatewayUrl = GatewayUrl;
 
-                blockString += "<Subtotal>" + HttpUtility.HtmlEncode(request.Transaction.GatewayAmount.ToString(CultureInfo.InvariantCulture)) + "</Subtotal>";
-                blockString += "<PaymentType>CC</PaymentType>";
+                orderXml += "<Subtotal>" + HttpUtility.HtmlEncode(request.Transaction.GatewayAmount.ToString(CultureInfo.InvariantCulture)) + "</Subtotal>";
+                orderXml += "<PaymentType>CC</PaymentType>";
 
                 if (request.Transaction.PaymentTypeName != null)
                 {
                     if (request.Transaction.PaymentTypeName == "AUTH")
-                        blockString += "<CardAction>1</CardAction>";
+                        orderXml += "<CardAction>1</CardAction>";
                     else if (request.Transaction.PaymentTypeName == "CAPTURE")
-                        blockString += "<CardAction>0</CardAction>";
+                        orderXml += "<CardAction>0</CardAction>";
                     else if (request.Transaction.PaymentTypeName == "AUTHCAPTURE")
                     {
-                        blockString += "<CardAction>2</CardAction>";
+                        orderXml += "<CardAction>2</CardAction>";
 
                         if (request.Transaction.GatewayTransactionId != null)
-                            blockString += "<OrderID>" + HttpUtility.HtmlEncode(request.Transaction.GatewayTransactionId) + "</OrderID>";
+                            orderXml += "<OrderID>" + HttpUtility.HtmlEncode(request.Transaction.GatewayTransactionId) + "</OrderID>";
                     }
                 }
                 else
                 {
-                    blockString += "<CardAction>0</CardAction>";
+                    orderXml += "<CardAction>0</CardAction>";
                 }
 
                 if (request.UserProfile.CreditCardNo != null)
-                    blockString += "<CardNumber>" + HttpUtility.HtmlEncode(request.UserProfile.CreditCardNo) + "</CardNumber>";
+                    orderXml += "<CardNumber>" + HttpUtility.HtmlEncode(request.UserProfile.CreditCardNo) + "</CardNumber>";
 
                 if (request.UserProfile.ExpiryMonth != null)
-                    blockString += "<CardExpMonth>" + HttpUtility.HtmlEncode(request.UserProfile.ExpiryMonth) + "</CardExpMonth>";
+                    orderXml += "<CardExpMonth>" + HttpUtility.HtmlEncode(request.UserProfile.ExpiryMonth) + "</CardExpMonth>";
 
                 if (request.UserProfile.ExpiryYear != null)
-                    blockString += "<CardExpYear>" + HttpUtility.HtmlEncode(Helper.FormatDate("YY", request.UserProfile.ExpiryYear.ToString())) + "</CardExpYear>";
+                    orderXml += "<CardExpYear>" + HttpUtility.HtmlEncode(Helper.FormatDate("YY", request.UserProfile.ExpiryYear.ToString())) + "</CardExpYear>";
 
                 if (request.UserProfile.Cvv2 != null)
-                    blockString += "<CardIDNumber>" + HttpUtility.HtmlEncode(request.UserProfile.Cvv2.ToString()) + "</CardIDNumber>";
+                    orderXml += "<CardIDNumber>" + HttpUtility.HtmlEncode(request.UserProfile.Cvv2.ToString()) + "</CardIDNumber>";
 
                 if (request.UserProfile.FirstName != null && request.UserProfile.LastName != null)
                 {
-                    blockString += "<Bname>" + HttpUtility.HtmlEncode(request.UserProfile.FirstName.ToString()) + " " + HttpUtility.HtmlEncode(request.UserProfile.LastName.ToString()) + "</Bname>";
-                    blockString += "<Sname>" + HttpUtility.HtmlEncode(request.UserProfile.FirstName.ToString()) + " " + HttpUtility.HtmlEncode(request.UserProfile.LastName.ToString()) + "</Sname>";
+                    orderXml += "<Bname>" + HttpUtility.HtmlEncode(request.UserProfile.FirstName.ToString()) + " " + HttpUtility.HtmlEncode(request.UserProfile.LastName.ToString()) + "</Bname>";
+                    orderXml += "<Sname>" + HttpUtility.HtmlEncode(request.UserProfile.FirstName.ToString()) + " " + HttpUtility.HtmlEncode(request.UserProfile.LastName.ToString()) + "</Sname>";
                 }
 
                 if (request.UserProfile.AddressLine1 != null)
                 {
-                    blockString += "<Baddress1>" + HttpUtility.HtmlEncode(request.UserProfile.AddressLine1.ToString()) + "</Baddress1>";
-                    blockString += "<Saddress1>" + HttpUtility.HtmlEncode(request.UserProfile.AddressLine1.ToString()) + "</Saddress1>";
+                    orderXml += "<Baddress1>" + HttpUtility.HtmlEncode(request.UserProfile.AddressLine1.ToString()) + "</Baddress1>";
+                    orderXml += "<Saddress1>" + HttpUtility.HtmlEncode(request.UserProfile.AddressLine1.ToString()) + "</Saddress1>";
                 }
 
                 if (request.UserProfile.State != null)
                 {
-                    blockString += "<Bprovince>" + HttpUtility.HtmlEncode(request.UserProfile.State.ToString()) + "</Bprovince>";
-                    blockString += "<Sprovince>" + HttpUtility.HtmlEncode(request.UserProfile.State.ToString()) + "</Sprovince>";
+                    orderXml += "<Bprovince>" + HttpUtility.HtmlEncode(request.UserProfile.State.ToString()) + "</Bprovince>";
+                    orderXml += "<Sprovince>" + HttpUtility.HtmlEncode(request.UserProfile.State.ToString()) + "</Sprovince>";
                 }
 
                 if (request.UserProfile.Country != null)
                 {
-                    blockString += "<Bcountry>" + HttpUtility.HtmlEncode(request.UserProfile.Country.ToString()) + "</Bcountry>";
-                    blockString += "<Scountry>" + HttpUtility.HtmlEncode(request.UserProfile.Country.ToString()) + "</Scountry>";
+                    orderXml += "<Bcountry>" + HttpUtility.HtmlEncode(request.UserProfile.Country.ToString()) + "</Bcountry>";
+                    orderXml += "<Scountry>" + HttpUtility.HtmlEncode(request.UserProfile.Country.ToString()) + "</Scountry>";
                 }
 
                 if (request.UserProfile.ZipCode != null)
                 {
-                    blockString += "<Bpostalcode>" + HttpUtility.HtmlEncode(request.UserProfile.ZipCode.ToString()) + "</Bpostalcode>";
-                    blockString += "<Spostalcode>" + HttpUtility.HtmlEncode(request.UserProfile.ZipCode.ToString()) + "</Spostalcode>";
+                    orderXml += "<Bpostalcode>" + HttpUtility.HtmlEncode(request.UserProfile.ZipCode.ToString()) + "</Bpostalcode>";
+                    orderXml += "<Spostalcode>" + HttpUtility.HtmlEncode(request.UserProfile.ZipCode.ToString()) + "</Spostalcode>";
                 }
 
                 if (request.UserProfile.PhoneNo != null)
-                    blockString += "<Phone>" + HttpUtility.HtmlEncode(request.UserProfile.PhoneNo.ToString()) + "</Phone>";
+                    orderXml += "<Phone>" + HttpUtility.HtmlEncode(request.UserProfile.PhoneNo.ToString()) + "</Phone>";
 
                 if (request.UserProfile.EmailAddress != null)
-                    blockString += "<Email>" + HttpUtility.HtmlEncode(request.UserProfile.EmailAddress.ToString()) + "</Email>";
+                    orderXml += "<Email>" + HttpUtility.HtmlEncode(request.UserProfile.EmailAddress.ToString()) + "</Email>";
 
                 dynamic confVariables = request.Gateway.ConfVariables;
                 if (confVariables != null)
@@ -109,13 +109,13 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                     foreach (var item in confVariables)
                     {
                         if (item.VariableName != null && item.VariableName == "Passphrase")
-                            blockString += "<Passphrase>" + HttpUtility.HtmlEncode(item.Value.ToString()) + "</Passphrase>";
+                            orderXml += "<Passphrase>" + HttpUtility.HtmlEncode(item.Value.ToString()) + "</Passphrase>";
                         if (item.VariableName != null && item.VariableName == "StoreID")
-                            blockString += "<StoreID>" + HttpUtility.HtmlEncode(item.Value.ToString()) + "</StoreID>";
+                            orderXml += "<StoreID>" + HttpUtility.HtmlEncode(item.Value.ToString()) + "</StoreID>";
                     }
                 }
 
-                blockString += "</Order>";
+                orderXml += "</Order>";
 
                 errorCode = "73500201";
             }
@@ -125,7 +125,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 errorDescription = "An unknown exception has occurred while sending post request. Exception: " + ex.Message;
             }
 
-            Logger.Log(request.Logging, "Request: " + Helper.RemoveSensitiveDataFromLogStr(blockString, request.UserProfile));
+            Logger.Log(request.Logging, "Request: " + Helper.RemoveSensitiveDataFromLogStr(orderXml, request.UserProfile));
             if (errorCode.EndsWith("1"))
             {
                 try
@@ -136,12 +136,12 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(request.Gateway.GatewayUrl);
                         req.ContentType = "application/x-www-form-urlencoded";
                         req.Method = "POST";
-                        req.ContentLength = Encoding.UTF8.GetByteCount(blockString);
+                        req.ContentLength = Encoding.UTF8.GetByteCount(orderXml);
                         StreamWriter stOut = null;
                         try
                         {
                             stOut = new StreamWriter(req.GetRequestStream());
-                            stOut.Write(blockString);
+                            stOut.Write(orderXml);
                         }
                         catch (Exception)
                         {
@@ -157,7 +157,7 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                         HttpWebResponse response = (HttpWebResponse)req.GetResponse();
                         using (var reader = new StreamReader(response.GetResponseStream()))
                         {
-                            responseJson = reader.ReadToEnd();
+                            responseXml = reader.ReadToEnd();
                             reader.Close();
                             errorCode = "73500261";
                             errorDescription = "Response Parse successfully.";
@@ -167,13 +167,13 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 catch (Exception ex)
                 {
                     errorCode = "-73500200";
-                    responseJson = "-73500200";
+                    responseXml = "-73500200";
                     errorDescription = "An unknown exception has occurred while sending post request. Exception: " + ex.Message;
                 }
 
-                if (!string.IsNullOrEmpty(responseJson) && errorCode.EndsWith("1"))
+                if (!string.IsNullOrEmpty(responseXml) && errorCode.EndsWith("1"))
                 {
-                    XDocument xml = XDocument.Parse(responseJson);
+                    XDocument xml = XDocument.Parse(responseXml);
                     XElement transactionElement = xml.XPathSelectElement("//Result");
                     if (transactionElement != null)
                     {
@@ -184,10 +184,10 @@ namespace Marketplace.Hooks.PaymentGateways.Gateways
                 } 
             }
             Logger.Log(request.Logging, "ErrorCode: " + errorCode);
-            Logger.Log(request.Logging, "Response: " + responseJson);
+            Logger.Log(request.Logging, "Response: " + responseXml);
             ResponseDto objresponse = new ResponseDto()
             {
-                GatewayResponse = responseJson,
+                GatewayResponse = responseXml,
                 Status = processorStatus,
                 StatusDetail = errorDescription,
                 GatewayTransactionId = orderId,
