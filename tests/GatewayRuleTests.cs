@@ -7,12 +7,12 @@ using System.Text;
 using System.Threading;
 using Marketplace.Hooks.PaymentGateways.DTOs;
 using Xunit;
-using static MarketplaceHooks.Tests.JobTests;
+using static MarketplaceHooks.Tests.HookTests;
 
 namespace MarketplaceHooks.Tests
 {
     /// <summary>
-    /// The rules, branches and error paths that the jobs rest on, with the stand-in left unpaid.
+    /// The rules, branches and error paths of the hooks, with the stand-in left unpaid.
     /// </summary>
     public class GatewayRuleTests : IClassFixture<HooksFixture>
     {

@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 namespace MarketplaceHooks.Tests
 {
     /// <summary>
-    /// The container as HookHost joins it, and GatewayStub running on a free loopback port.
+    /// The container as HookHost builds it, and GatewayStub running on a free loopback port.
     /// </summary>
     public class HooksFixture : IDisposable
     {

@@ -9,13 +9,13 @@ using Xunit;
 namespace MarketplaceHooks.Tests
 {
     /// <summary>
-    /// One test a job, each run through the container as HookHost joins it.
+    /// One test for each hook call, each run through the container as HookHost builds it.
     /// </summary>
-    public class JobTests : IClassFixture<HooksFixture>
+    public class HookTests : IClassFixture<HooksFixture>
     {
         private readonly HooksFixture hooks;
 
-        public JobTests(HooksFixture hooks)
+        public HookTests(HooksFixture hooks)
         {
             this.hooks = hooks;
             hooks.Stub.Approve = true;
